@@ -1,0 +1,31 @@
+using System.Net.Http;
+using System.Text.Json;
+
+namespace FennoTo.Services;
+
+/// <summary>
+/// Online and Population are nullable so a realm with no reported value stays distinct from zero.
+/// </summary>
+public sealed class Population258 { public bool? Online { get; set; } public int? Population { get; set; } public string Key { get; set; } = ""; }
+public sealed class Populations258 { public bool Ok { get; set; } public List<Population258> Realms { get; set; } = new(); }
+public sealed class AddonItem258
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string Description { get; set; } = "";
+    /// <summary>
+    /// Empty arrays by default, so a catalog entry lacking these lists never yields null
+    /// collections.
+    /// </summary>
+    public string[] Included { get; set; } = Array.Empty<string>();
+    public string[] Dependencies { get; set; } = Array.Empty<string>();
+    public string Url { get; set; } = "";
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = "";
+}
+public sealed class AddonRealm258 { public string Name { get; set; } = ""; public List<AddonItem258> Items { get; set; } = new(); }
+/// <summary>
+/// Realms are keyed by name; a JSON object with a repeated key keeps only one entry.
+/// </summary>
+public sealed class AddonCatalog258 { public int Version { get; set; } public Dictionary<string, AddonRealm258> Realms { get; set; } = new(); }
