@@ -18,6 +18,20 @@ public sealed class ClientManifest
     public DateTimeOffset GeneratedUtc { get; set; } = DateTimeOffset.UtcNow;
     public List<ManifestFile> Files { get; set; } = [];
 }
+public sealed class ManifestFile
+{
+    public string Path { get; set; } = string.Empty;
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = string.Empty;
+    public string? BaseSha256 { get; set; }
+    public ChunkMapReference? ChunkMap { get; set; }
+}
+public sealed class ChunkMapReference
+{
+    public string? Path { get; set; }
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = string.Empty;
+}
 public sealed class ClientChunkMap
 {
     public int Version { get; set; } = 1;
@@ -25,4 +39,10 @@ public sealed class ClientChunkMap
     public long TargetSize { get; set; }
     public string TargetSha256 { get; set; } = string.Empty;
     public List<ClientChunk> Chunks { get; set; } = [];
+}
+public sealed class ClientChunk
+{
+    public long Offset { get; set; }
+    public int Length { get; set; }
+    public string Sha256 { get; set; } = string.Empty;
 }

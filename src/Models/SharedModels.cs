@@ -72,3 +72,7 @@ public sealed class PublishResult
 public sealed class ServerStatsResponse { public bool Ok { get; set; } public int Accounts { get; set; } public int Characters { get; set; } public FactionActivity Factions { get; set; } = new(); public List<ServerTopPlayer> TopPlayers { get; set; } = []; public string Error { get; set; } = string.Empty; }
 public sealed class FactionActivity { public int Alliance { get; set; } public int Horde { get; set; } public double AlliancePercent { get; set; } public double HordePercent { get; set; } }
 public sealed class ServerTopPlayer { public string Name { get; set; } = string.Empty; public int Race { get; set; } public int Class { get; set; } public int Level { get; set; } public long TotalTime { get; set; } }
+/// <summary>
+/// A saved account entry of the config; the launcher reads none of its members yet.
+/// </summary>
+public sealed class SavedAccountCredential { }

@@ -4,6 +4,12 @@ using System.Security.Cryptography;
 
 namespace FennoTo.Services;
 
+/// <summary>
+/// Current and Total are bytes while downloading and archive entries while extracting; Percent
+/// and Total are null when not known.
+/// </summary>
+public sealed record ClientInstallProgress(string Status, int? Percent, long Current, long? Total, double BytesPerSecond = 0);
+
 public static class ClientInstallerService
 {
     private static readonly HttpClient HttpClient = CreateHttpClient();

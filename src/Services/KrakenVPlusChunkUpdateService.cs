@@ -103,9 +103,89 @@ public static class KrakenVPlusChunkUpdateService
         // When 90% or more must be downloaded, the prediction rounds up to the whole file size;
         // for example 950 MB remote of a 1000 MB file predicts 1000 MB.
         var predictedTotal = remoteBytes >= expectedSize * 9 / 10 ? expectedSize : remoteBytes;
-        // Size and write-time ticks of the local file are recorded, presumably so a later step can
-        // tell whether it changed after the plan was made.
+        // Size and write-time ticks of the local file are recorded so TryBuildAsync can tell
+        // whether it changed after the plan was made.
         return new ChunkPreparedPlan(map, local, bytes.Length, bytes.Length + predictedTotal, original.Length, File.GetLastWriteTimeUtc(existingPath).Ticks, reference.Sha256);
+    }
+
+    /// <summary>
+    /// Builds targetPath in the map's order: each chunk comes from the existing file when a local
+    /// chunk has the same length and hash, else from the chunk cache, else from referenceUri in
+    /// byte ranges of at most RangeLimit. No plan, or one that predicts the whole file, asks for a
+    /// full transfer and writes nothing.
+    /// </summary>
+    public static async Task<ChunkTransferResult> TryBuildAsync(string existingPath, string targetPath, Uri referenceUri, Uri mapUri, ChunkMapReference reference, long expectedSize, string expectedHash, Action<ChunkTransferProgress>? progress, CancellationToken cancellationToken, ChunkPreparedPlan? preparedPlan)
+    {
+        // A plan made earlier is used only while it is for the same map and the existing file
+        // keeps the length and write time it was planned against.
+        var info = new FileInfo(existingPath);
+        var plan = preparedPlan is not null && string.Equals(preparedPlan.ReferenceSha256, reference.Sha256, StringComparison.OrdinalIgnoreCase) && info.Exists && info.Length == preparedPlan.LocalLength && info.LastWriteTimeUtc.Ticks == preparedPlan.LocalWriteTicks
+            ? preparedPlan : await PreparePlanAsync(existingPath, mapUri, reference, expectedSize, expectedHash, cancellationToken).ConfigureAwait(false);
+        if (plan is null) return new ChunkTransferResult(false, 0, 0, FullTransferRequired: true);
+        long downloaded = plan.MapDownloadedBytes, reused = 0, written = 0;
+        if (plan.NetworkDownloadBytes - plan.MapDownloadedBytes >= expectedSize) return new ChunkTransferResult(false, downloaded, 0, FullTransferRequired: true);
+        var local = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        foreach (var chunk in plan.Local?.Chunks ?? []) local.TryAdd(Key(chunk), chunk.Offset);
+        var cached = await ReadCachedAsync(existingPath, expectedHash, plan.Target, cancellationToken).ConfigureAwait(false);
+        var chunks = plan.Target.Chunks;
+        var buffer = new byte[MaxChunk];
+        using var file = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        try
+        {
+            await using var original = new FileStream(existingPath, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, FileOptions.RandomAccess | FileOptions.Asynchronous);
+            await using var output = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
+            async Task WriteAsync(ClientChunk chunk)
+            {
+                VerifyChunk(buffer, chunk);
+                file.AppendData(buffer, 0, chunk.Length);
+                await output.WriteAsync(buffer.AsMemory(0, chunk.Length), cancellationToken).ConfigureAwait(false);
+                written += chunk.Length;
+                progress?.Invoke(new ChunkTransferProgress(written, downloaded, plan.NetworkDownloadBytes, expectedSize));
+            }
+            for (var index = 0; index < chunks.Count;)
+            {
+                var chunk = chunks[index];
+                if (local.TryGetValue(Key(chunk), out var offset))
+                {
+                    original.Position = offset;
+                    await original.ReadExactlyAsync(buffer.AsMemory(0, chunk.Length), cancellationToken).ConfigureAwait(false);
+                }
+                else if (cached.Contains(Key(chunk)))
+                {
+                    await using var input = new FileStream(CacheFile(existingPath, expectedHash, chunk), FileMode.Open, FileAccess.Read, FileShare.Read, MaxChunk, FileOptions.Asynchronous);
+                    await input.ReadExactlyAsync(buffer.AsMemory(0, chunk.Length), cancellationToken).ConfigureAwait(false);
+                }
+                else
+                {
+                    // Neighbouring chunks found neither locally nor in the cache share one range.
+                    var end = index; long length = 0;
+                    while (end < chunks.Count && !local.ContainsKey(Key(chunks[end])) && !cached.Contains(Key(chunks[end])) && length + chunks[end].Length <= RangeLimit) length += chunks[end++].Length;
+                    await using var body = await OpenRangeAsync(referenceUri, chunk.Offset, length, expectedSize, cancellationToken).ConfigureAwait(false);
+                    for (; index < end; index++)
+                    {
+                        await body.Stream.ReadExactlyAsync(buffer.AsMemory(0, chunks[index].Length), cancellationToken).ConfigureAwait(false);
+                        downloaded += chunks[index].Length;
+                        await WriteAsync(chunks[index]);
+                        // A downloaded chunk is kept so an update broken off resumes without it.
+                        if (!body.IsLocal) await SaveChunkAsync(existingPath, expectedHash, chunks[index], buffer, cancellationToken).ConfigureAwait(false);
+                    }
+                    continue;
+                }
+                reused += chunk.Length;
+                await WriteAsync(chunk);
+                index++;
+            }
+            await output.FlushAsync(cancellationToken).ConfigureAwait(false);
+            if (output.Length != expectedSize || !Convert.ToHexString(file.GetHashAndReset()).Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Chunked update does not match the manifest.");
+        }
+        catch
+        {
+            // A broken build leaves no half-written target for the whole-file fallback.
+            File.Delete(targetPath);
+            throw;
+        }
+        return new ChunkTransferResult(true, downloaded, reused);
     }
 
     private static string CacheDirectory(string existingPath, string hash) => existingPath + ".kraken-chunks-" + hash.ToLowerInvariant();

@@ -29,3 +29,22 @@ public sealed class AddonRealm258 { public string Name { get; set; } = ""; publi
 /// Realms are keyed by name; a JSON object with a repeated key keeps only one entry.
 /// </summary>
 public sealed class AddonCatalog258 { public int Version { get; set; } public Dictionary<string, AddonRealm258> Realms { get; set; } = new(); }
+
+// Reads launcher content (news, population, add-on catalog) as JSON from the site.
+public static class LauncherContent258
+{
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>
+    /// Uses the realm status client, whose short timeout keeps a stalled site from holding the UI.
+    /// </summary>
+    public static async Task<T> JsonAsync<T>(string url)
+    {
+        using var response = await RealmStatusService.HttpClient.GetAsync(url);
+        response.EnsureSuccessStatusCode();
+        var body = await response.Content.ReadAsStringAsync();
+        // An empty body or a JSON null is refused rather than returned as null.
+        if (string.IsNullOrWhiteSpace(body)) throw new InvalidDataException("Сервер вернул пустой ответ.");
+        return JsonSerializer.Deserialize<T>(body, JsonOptions) ?? throw new InvalidDataException("Сервер вернул пустой ответ.");
+    }
+}

@@ -11,7 +11,7 @@ namespace FennoTo.Services;
 // Reads realm process state from the status endpoint.
 public static class RealmStatusService
 {
-    private static readonly HttpClient HttpClient = CreateClient();
+    internal static readonly HttpClient HttpClient = CreateClient();
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     private static HttpClient CreateClient()

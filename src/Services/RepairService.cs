@@ -223,9 +223,9 @@ public static class RepairService
                     Uri baseUri = sourceKind == SourceKind.Http
                         ? new Uri(normalizedSource)
                         : new Uri(Path.GetFullPath(normalizedSource).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar);
-                    preparedPlan = await KrakenChunkRouter745.PreparePlanAsync(
+                    preparedPlan = await KrakenVPlusChunkUpdateService.PreparePlanAsync(
                         destinationPath,
-                        ChunkUpdateService.ResolveMapUri(baseUri, expected.ChunkMap),
+                        KrakenVPlusChunkUpdateService.ResolveMapUri(baseUri, expected.ChunkMap),
                         expected.ChunkMap,
                         expected.Size,
                         expected.Sha256,
@@ -315,8 +315,8 @@ public static class RepairService
                         Uri referenceUri = sourceKind == SourceKind.Http
                             ? BuildFileUri(normalizedSource, relativePath)
                             : new Uri(ManifestService.ResolveSafePath(normalizedSource, relativePath));
-                        Uri mapUri = ChunkUpdateService.ResolveMapUri(baseUri, expected.ChunkMap);
-                        partial = await KrakenChunkRouter745.TryBuildAsync(
+                        Uri mapUri = KrakenVPlusChunkUpdateService.ResolveMapUri(baseUri, expected.ChunkMap);
+                        partial = await KrakenVPlusChunkUpdateService.TryBuildAsync(
                             destinationPath,
                             tempPath,
                             referenceUri,
