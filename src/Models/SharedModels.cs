@@ -58,6 +58,7 @@ public sealed class RealmVerificationCache
     /// Keyed by file path, case-insensitive; a file counts as unchanged while size and write ticks
     /// match its stamp.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, VerifiedFileStamp> VerifiedFiles { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 public sealed class VerifiedFileStamp { public long Size { get; set; } public long LastWriteUtcTicks { get; set; } }

@@ -63,16 +63,18 @@ public class HttpJobTests
         Assert.Equal(expected, File.ReadAllBytes(Path.Combine(client.Root, "Data", "patch-3.mpq")));
     }
 
-    private static byte[] ClientArchive()
+    internal static byte[] Zip(params (string Name, int Size)[] entries)
     {
         using var memory = new MemoryStream();
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, leaveOpen: true))
         {
-            foreach (var (name, size) in new[] { ("Game/WoW.exe", 4000), ("Game/Data/base.mpq", 400000) })
+            foreach (var (name, size) in entries)
                 using (var entry = zip.CreateEntry(name, CompressionLevel.NoCompression).Open()) entry.Write(TempFolder.Random(size, size));
         }
         return memory.ToArray();
     }
+
+    private static byte[] ClientArchive() => Zip(("Game/WoW.exe", 4000), ("Game/Data/base.mpq", 400000));
 
     [Fact]
     public async Task InstallFromArchiveUrlChecksChecksumAndFindsGameFolder()
