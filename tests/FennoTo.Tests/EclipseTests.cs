@@ -42,7 +42,7 @@ public class EclipseTests
 
         Assert.Equal(4, EclipseClientService.DisableBotAddons(client.Root));
         Assert.Equal(["KrakenUI"], Directory.GetDirectories(Folder("Interface/AddOns")).Select(Path.GetFileName));
-        var disabled = Directory.GetDirectories(Folder("DisabledAddons")).Select(Path.GetFileName).ToList();
+        var disabled = Directory.GetDirectories(Folder("DisabledAddons")).Select(path => Path.GetFileName(path)).ToList();
         Assert.Equal(3, disabled.Count);
         Assert.Contains("CoABotUI-mine", disabled);
         Assert.Contains($"MultiBot-{guid}", disabled);
