@@ -67,8 +67,8 @@ internal static partial class VanillaPlusDownloadCleanup
     private static bool IsLink(string path) => (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
     private static bool HasLinkInPath(string root, string relative)
     {
-        // The root itself counts as a link too.
-        var path = root; if (IsLink(path)) return true;
+        // The root itself counts too: missing or a link.
+        var path = root; if (!Directory.Exists(path) || IsLink(path)) return true;
         foreach (var part in relative.Split('/', StringSplitOptions.RemoveEmptyEntries))
         { path = Path.Combine(path, part); if (!Directory.Exists(path) || IsLink(path)) return true; }
         return false;

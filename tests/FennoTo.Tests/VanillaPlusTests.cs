@@ -52,6 +52,7 @@ public class VanillaPlusTests
 
         VanillaPlusDownloadCleanup.Prune(client.Root, new ClientManifest { Files = [new ManifestFile { Path = "WoW.exe", Sha256 = current }] });
         Assert.True(File.Exists(dropped));
+        VanillaPlusDownloadCleanup.Prune(Path.Combine(client.Root, "missing"), manifest);
         VanillaPlusDownloadCleanup.Prune(client.Root, manifest);
 
         Assert.All(kept, path => Assert.True(File.Exists(path)));
