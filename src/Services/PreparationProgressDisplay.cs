@@ -18,7 +18,9 @@ public static class PreparationProgressDisplay
         var match = Percent.Match(message);
         // A comma decimal is normalised to a dot; values outside 0..100, such as "150%", return
         // false with value set to 0.
-        return match.Success && double.TryParse(match.Groups["value"].Value.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value) &&
-               double.IsFinite(value) && value is >= 0 and <= 100;
+        if (match.Success && double.TryParse(match.Groups["value"].Value.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value) &&
+            double.IsFinite(value) && value is >= 0 and <= 100) return true;
+        value = 0;
+        return false;
     }
 }

@@ -37,6 +37,8 @@ public class TextTests
         Assert.Equal(37.5, percent);
         foreach (var message in new[] { "150%", "1234%", "-5%", "без процентов", "" })
             Assert.False(PreparationProgressDisplay.TryPercent(message, out _));
+        PreparationProgressDisplay.TryPercent("150%", out var over);
+        Assert.Equal(0, over);
 
         Assert.Equal("25.0% · По сети: 50 B из 200 B. Осталось 150 B.", RepairProgressDisplay.NetworkSummary(new RepairProgress { TotalDownloadedBytes = 50, TotalNetworkBytes = 200 }, bytes => bytes + " B"));
         Assert.Equal("100.0% · По сети: 300 B из 200 B. Осталось 0 B.", RepairProgressDisplay.NetworkSummary(new RepairProgress { TotalDownloadedBytes = 300, TotalNetworkBytes = 200 }, bytes => bytes + " B"));
