@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Text.Json.Serialization;
 using System.Threading.Channels;
 
 namespace FennoTo.Services;
@@ -44,5 +45,6 @@ public sealed class EclipseStamp
 public sealed class EclipseVerificationCache
 {
     public string Folder { get; set; } = "";
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, EclipseStamp> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }

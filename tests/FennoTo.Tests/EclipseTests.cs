@@ -24,6 +24,9 @@ public class EclipseTests
         File.WriteAllBytes(path, TempFolder.Random(100, 2));
         File.SetLastWriteTimeUtc(path, stamp);
         Assert.DoesNotContain(await EclipseClientService.VerifyAsync(client.Root, list, cachePath: cache, quick: true), problem => problem.StartsWith("Data/a.mpq"));
+        // A key saved in another case still vouches for the file, as Windows paths ignore case.
+        File.WriteAllText(cache, File.ReadAllText(cache).Replace("Data/a.mpq", "DATA/A.MPQ"));
+        Assert.DoesNotContain(await EclipseClientService.VerifyAsync(client.Root, list, cachePath: cache, quick: true), problem => problem.StartsWith("Data/a.mpq"));
         Assert.Contains("Data/a.mpq — изменён или повреждён", await EclipseClientService.VerifyAsync(client.Root, list, cachePath: cache));
         await Assert.ThrowsAsync<InvalidDataException>(() => EclipseClientService.VerifyAsync(client.Root, new EclipseFileList()));
     }
