@@ -245,7 +245,7 @@ public static class RepairService
                     transferredBytes += preparedPlan.MapDownloadedBytes;
                 }
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // One failed estimate makes the whole network total unknown, so progress reports
                 // TotalNetworkBytes as null for the rest of the run rather than an undercount.
@@ -493,7 +493,8 @@ public static class RepairService
                     TotalDownloadedBytes = transferredBytes
                 });
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            // Only the caller's cancellation stops the repair; an HTTP timeout fails this file alone.
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 failedFiles++;
                 problems.Add(new VerificationProblem
@@ -527,6 +528,22 @@ public static class RepairService
                     TotalNetworkBytes = networkPlanKnown ? plannedNetworkBytes : null,
                     TotalDownloadedBytes = transferredBytes
                 });
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled repair leaves no temp file beside the game files.
+                try
+                {
+                    if (File.Exists(tempPath))
+                    {
+                        File.Delete(tempPath);
+                    }
+                }
+                catch
+                {
+                }
+
+                throw;
             }
         }
 

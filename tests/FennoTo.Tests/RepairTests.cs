@@ -22,6 +22,16 @@ public class RepairTests
         Assert.True(result.IsSuccess);
         Assert.Equal(2, result.RepairedFiles);
         Assert.Equal(3, (await ManifestService.VerifyClientAsync(client.Root, manifest.ManifestPath)).ValidFiles);
+
+        client.Write("Data/a.mpq", TempFolder.Random(5000, 9));
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RepairService.RepairClientAsync(client.Root, manifest.ManifestPath, problems, source.Root, new CancelOnCopy(cancel), cancel.Token));
+        Assert.Empty(Directory.GetFiles(client.Root, "*.download", SearchOption.AllDirectories));
+    }
+
+    private sealed class CancelOnCopy(CancellationTokenSource cancel) : IProgress<RepairProgress>
+    {
+        public void Report(RepairProgress value) { if (value.NetworkDownloadedBytes > 0) cancel.Cancel(); }
     }
 
     internal static (ClientManifest Manifest, byte[] Target) DeltaFixture(TempFolder source, TempFolder client)
