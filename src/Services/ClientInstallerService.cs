@@ -86,7 +86,7 @@ public static class ClientInstallerService
             LauncherLogger.Info("Client install: extraction completed.");
             return gameDirectory;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             LauncherLogger.Error($"Client installation stage {stage}: {ex}");
             // A checksum mismatch or invalid ZIP means the bytes on disk are bad. Dropping the

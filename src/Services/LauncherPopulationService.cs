@@ -38,11 +38,11 @@ public static class LauncherContent258
     /// <summary>
     /// Uses the realm status client, whose short timeout keeps a stalled site from holding the UI.
     /// </summary>
-    public static async Task<T> JsonAsync<T>(string url)
+    public static async Task<T> JsonAsync<T>(string url, CancellationToken cancellationToken = default)
     {
-        using var response = await RealmStatusService.HttpClient.GetAsync(url);
+        using var response = await RealmStatusService.HttpClient.GetAsync(url, cancellationToken);
         response.EnsureSuccessStatusCode();
-        var body = await response.Content.ReadAsStringAsync();
+        var body = await response.Content.ReadAsStringAsync(cancellationToken);
         // An empty body or a JSON null is refused rather than returned as null.
         if (string.IsNullOrWhiteSpace(body)) throw new InvalidDataException("Сервер вернул пустой ответ.");
         return JsonSerializer.Deserialize<T>(body, JsonOptions) ?? throw new InvalidDataException("Сервер вернул пустой ответ.");
