@@ -6,9 +6,9 @@ namespace FennoTo.Services;
 /// <summary>
 /// Online and Population are nullable so a realm with no reported value stays distinct from zero.
 /// </summary>
-public sealed class Population258 { public bool? Online { get; set; } public int? Population { get; set; } public string Key { get; set; } = ""; }
-public sealed class Populations258 { public bool Ok { get; set; } public List<Population258> Realms { get; set; } = new(); }
-public sealed class AddonItem258
+public sealed class RealmPopulation { public bool? Online { get; set; } public int? Population { get; set; } public string Key { get; set; } = ""; }
+public sealed class PopulationResponse { public bool Ok { get; set; } public List<RealmPopulation> Realms { get; set; } = new(); }
+public sealed class AddonItem
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
@@ -24,14 +24,14 @@ public sealed class AddonItem258
     public long Size { get; set; }
     public string Sha256 { get; set; } = "";
 }
-public sealed class AddonRealm258 { public string Name { get; set; } = ""; public List<AddonItem258> Items { get; set; } = new(); }
+public sealed class AddonRealm { public string Name { get; set; } = ""; public List<AddonItem> Items { get; set; } = new(); }
 /// <summary>
 /// Realms are keyed by name; a JSON object with a repeated key keeps only one entry.
 /// </summary>
-public sealed class AddonCatalog258 { public int Version { get; set; } public Dictionary<string, AddonRealm258> Realms { get; set; } = new(); }
+public sealed class AddonCatalog { public int Version { get; set; } public Dictionary<string, AddonRealm> Realms { get; set; } = new(); }
 
 // Reads launcher content (news, population, add-on catalog) as JSON from the site.
-public static class LauncherContent258
+public static class LauncherContent
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 

@@ -18,7 +18,7 @@ public static class NewsService
     {
         // The query string carries the current Unix time so caches return a fresh list. Items
         // without a title are dropped before sorting, and maxItems is clamped to 1..20.
-        return (await LauncherContent258.JsonAsync<List<SiteNewsItem>>(newsJsonUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), cancellationToken)).Where(x => !string.IsNullOrWhiteSpace(x.Title)).Select(x =>
+        return (await LauncherContent.JsonAsync<List<SiteNewsItem>>(newsJsonUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), cancellationToken)).Where(x => !string.IsNullOrWhiteSpace(x.Title)).Select(x =>
         {
             var content = x.Content.Replace("\r\n", "\n").Replace("\r", "\n").Trim();
             var identity = x.Date.Trim() + "\n" + x.Title.Trim();

@@ -661,10 +661,10 @@ public static class RepairService
                 p => reportFileBytes(p.DownloadedBytes),
                 cancellationToken);
         }
-        return await DownloadFromHttpLegacy739Async(baseUrl, relativePath, tempPath, reportFileBytes, cancellationToken);
+        return await DownloadFromHttpLegacyAsync(baseUrl, relativePath, tempPath, reportFileBytes, cancellationToken);
     }
 
-    private static async Task<long> DownloadFromHttpLegacy739Async(
+    private static async Task<long> DownloadFromHttpLegacyAsync(
         string baseUrl,
         string relativePath,
         string tempPath,

@@ -5,29 +5,29 @@ namespace FennoTo.Tests;
 
 public class TextTests
 {
-    private static Dictionary<string, Population258> Realms(params (string Key, bool? Online, int? Population)[] realms) =>
-        realms.ToDictionary(realm => realm.Key, realm => new Population258 { Key = realm.Key, Online = realm.Online, Population = realm.Population });
+    private static Dictionary<string, RealmPopulation> Realms(params (string Key, bool? Online, int? Population)[] realms) =>
+        realms.ToDictionary(realm => realm.Key, realm => new RealmPopulation { Key = realm.Key, Online = realm.Online, Population = realm.Population });
 
     [Fact]
     public void PopulationTextsShowCountsOfflineAndUnknownRealms()
     {
         var realms = Realms(("classic", true, 120), ("vanillaplus", false, 50), ("eclipse", true, -3));
 
-        Assert.True(RealmPopulationSol.HasRequired(realms));
-        Assert.Equal(("120", "0", "0", "—"), (RealmPopulationSol.Value(realms, "classic"), RealmPopulationSol.Value(realms, "vanillaplus"), RealmPopulationSol.Value(realms, "eclipse"), RealmPopulationSol.Value(realms, "tbc")));
-        Assert.Equal("Общий онлайн: 120", RealmPopulationSol.Overall(realms));
-        Assert.Equal("Готов · Онлайн: 0", RealmPopulationSol.EclipseClientStatus("Готов", false, realms));
-        Assert.Equal("Проверка", RealmPopulationSol.EclipseClientStatus("Проверка", true, realms));
+        Assert.True(RealmPopulationDisplay.HasRequired(realms));
+        Assert.Equal(("120", "0", "0", "—"), (RealmPopulationDisplay.Value(realms, "classic"), RealmPopulationDisplay.Value(realms, "vanillaplus"), RealmPopulationDisplay.Value(realms, "eclipse"), RealmPopulationDisplay.Value(realms, "tbc")));
+        Assert.Equal("Общий онлайн: 120", RealmPopulationDisplay.Overall(realms));
+        Assert.Equal("Готов · Онлайн: 0", RealmPopulationDisplay.EclipseClientStatus("Готов", false, realms));
+        Assert.Equal("Проверка", RealmPopulationDisplay.EclipseClientStatus("Проверка", true, realms));
     }
 
     [Fact]
     public void OverallPopulationIsUnknownWhenARequiredRealmIsUnknown()
     {
-        Assert.False(RealmPopulationSol.HasRequired(Realms(("classic", true, 1), ("eclipse", true, 1))));
-        Assert.Equal("Общий онлайн: —", RealmPopulationSol.Overall(Realms(("classic", true, 1), ("eclipse", true, 1))));
-        Assert.Equal("Общий онлайн: —", RealmPopulationSol.Overall(Realms(("classic", true, null), ("vanillaplus", false, null), ("eclipse", true, 1))));
-        Assert.Equal("Общий онлайн: —", RealmPopulationSol.Overall(Realms(("classic", null, 5), ("vanillaplus", true, 1), ("eclipse", true, 1))));
-        Assert.Equal("—", RealmPopulationSol.Value(Realms(("classic", true, null)), "classic"));
+        Assert.False(RealmPopulationDisplay.HasRequired(Realms(("classic", true, 1), ("eclipse", true, 1))));
+        Assert.Equal("Общий онлайн: —", RealmPopulationDisplay.Overall(Realms(("classic", true, 1), ("eclipse", true, 1))));
+        Assert.Equal("Общий онлайн: —", RealmPopulationDisplay.Overall(Realms(("classic", true, null), ("vanillaplus", false, null), ("eclipse", true, 1))));
+        Assert.Equal("Общий онлайн: —", RealmPopulationDisplay.Overall(Realms(("classic", null, 5), ("vanillaplus", true, 1), ("eclipse", true, 1))));
+        Assert.Equal("—", RealmPopulationDisplay.Value(Realms(("classic", true, null)), "classic"));
     }
 
     [Fact]

@@ -2,7 +2,7 @@ using System;
 
 namespace FennoTo;
 
-public sealed class ProgressPercent336 : System.Windows.Data.IMultiValueConverter
+public sealed class ProgressPercentConverter : System.Windows.Data.IMultiValueConverter
 {
     public static string Format(double value, double maximum, bool indeterminate)
     {

@@ -6,7 +6,7 @@ using FennoTo.Models;
 namespace FennoTo.Services;
 
 // Formats live realm population for the launcher: per-realm figures and a sum line.
-public static class RealmPopulationSol
+public static class RealmPopulationDisplay
 {
     private const string Unavailable = "—";
     private const string OverallPrefix = "Общий онлайн: ";
@@ -16,10 +16,10 @@ public static class RealmPopulationSol
 
     public static readonly IReadOnlyList<string> RequiredKeys = Array.AsReadOnly(new[] { "classic", "vanillaplus", "eclipse" });
 
-    public static bool HasRequired(IReadOnlyDictionary<string, Population258> realms) =>
+    public static bool HasRequired(IReadOnlyDictionary<string, RealmPopulation> realms) =>
         RequiredKeys.All(realms.ContainsKey);
 
-    public static string Value(IReadOnlyDictionary<string, Population258> realms, string key)
+    public static string Value(IReadOnlyDictionary<string, RealmPopulation> realms, string key)
     {
         // A missing realm or unknown online state shows a dash, while an offline realm shows 0.
         if (!realms.TryGetValue(key, out var population) || population.Online is null)
@@ -30,7 +30,7 @@ public static class RealmPopulationSol
         return population.Population is { } p ? Math.Max(0, p).ToString() : Unavailable;
     }
 
-    public static string Overall(IReadOnlyDictionary<string, Population258> realms)
+    public static string Overall(IReadOnlyDictionary<string, RealmPopulation> realms)
     {
         long sum = 0;
         // Offline realms add nothing, but any required realm that is missing or online with
@@ -50,6 +50,6 @@ public static class RealmPopulationSol
     }
 
     // Appends the Eclipse online figure to the client status unless busy.
-    public static string EclipseClientStatus(string clientStatus, bool busy, IReadOnlyDictionary<string, Population258> realms) =>
+    public static string EclipseClientStatus(string clientStatus, bool busy, IReadOnlyDictionary<string, RealmPopulation> realms) =>
         busy ? clientStatus : clientStatus + LineSeparator + "Онлайн: " + Value(realms, KeyEclipse);
 }
