@@ -420,7 +420,7 @@ public static class ClientInstallerService
             if (relativePath.StartsWith("WTF/", StringComparison.OrdinalIgnoreCase)
                 || relativePath.Equals("Config.wtf", StringComparison.OrdinalIgnoreCase)
                 || relativePath.Equals("realmlist.wtf", StringComparison.OrdinalIgnoreCase)
-                || relativePath.Equals("launcher.config.json", StringComparison.OrdinalIgnoreCase))
+                || relativePath.Equals(LauncherConfigService.ConfigFileName, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -18,7 +18,7 @@ public static class ManifestService
         "Temp",
         "Updates",
         "Optimization",
-        "DorroFenPublish",
+        PublishService.PublishDirectoryName,
         "bin",
         "obj",
         ".git"
@@ -388,7 +388,7 @@ public static class ManifestService
 
         var fileName = segments[^1];
         if (fileName.Equals(ManifestFileName, StringComparison.OrdinalIgnoreCase)
-            || fileName.Equals("launcher.config.json", StringComparison.OrdinalIgnoreCase)
+            || fileName.Equals(LauncherConfigService.ConfigFileName, StringComparison.OrdinalIgnoreCase)
             || fileName.Equals("realmlist.wtf", StringComparison.OrdinalIgnoreCase)
             || fileName.Equals("WoW_Kraken.exe", StringComparison.OrdinalIgnoreCase)
             || fileName.Equals("WoW_Kraken.exe.manifest", StringComparison.OrdinalIgnoreCase)

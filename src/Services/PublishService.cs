@@ -25,7 +25,7 @@ public static class PublishService
         // the package.
         if (Directory.Exists(outputRoot)) Directory.Delete(outputRoot, recursive: true);
         Directory.CreateDirectory(filesRoot);
-        File.Copy(manifestPath, Path.Combine(outputRoot, "manifest.json"), overwrite: true);
+        File.Copy(manifestPath, Path.Combine(outputRoot, ManifestService.ManifestFileName), overwrite: true);
 
         // Byte totals come from manifest sizes, not disk sizes, so reported bytes can differ from
         // bytes copied when they disagree.
