@@ -196,7 +196,6 @@ public static class ClientInstallerService
                 throw new IOException("Архив изменился на сервере; повторите установку.");
             }
         }
-        var resumeOffset = continuationOffset;
         var fileMode = resumed ? FileMode.Append : FileMode.Create;
         // The old identity is removed before FileMode.Create truncates the file. If the process
         // stops mid-download, no identity is left claiming the file belongs to an earlier state.
@@ -209,11 +208,11 @@ public static class ClientInstallerService
         if (archiveIdentity is not null) File.WriteAllText(identityPath, archiveIdentity);
         else File.Delete(identityPath);
         var buffer = new byte[BufferSize];
-        var transferredBytes = resumeOffset;
+        var transferredBytes = continuationOffset;
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         // Speed counts only bytes fetched in this session. Resumed bytes already on disk would
         // otherwise inflate it.
-        var baseBytes = resumeOffset;
+        var baseBytes = continuationOffset;
         var lastReportedMilliseconds = 0L;
 
         progress?.Report(BuildDownloadProgress(transferredBytes, totalBytes, 0));

@@ -132,7 +132,7 @@ public static class DxvkCrashCompatibility
         var d3d9 = Path.Combine(gameDirectory, "d3d9.dll");
         // The translation layer is identified as the d3d9.dll beside the game executable; a system
         // d3d9.dll in the stack does not qualify.
-        if (!frames.Cast<Match>().Any(frame => PathEquals(frame.Groups[2].Value.Trim(), d3d9)))
+        if (!frames.Any(frame => PathEquals(frame.Groups[2].Value.Trim(), d3d9)))
         {
             return null;
         }
