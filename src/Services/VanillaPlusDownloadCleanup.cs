@@ -20,17 +20,17 @@ internal static partial class VanillaPlusDownloadCleanup
     {
         // Keyed by manifest path with forward slashes, case-insensitive, holding every target and
         // base hash still in use for that path.
-        var byDirectory = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+        var hashesByPath = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in manifests.SelectMany(manifest => manifest.Files))
         {
             var path = file.Path.Replace('\\', '/');
-            if (!byDirectory.TryGetValue(path, out var hashes)) byDirectory[path] = hashes = new(StringComparer.OrdinalIgnoreCase);
+            if (!hashesByPath.TryGetValue(path, out var hashes)) hashesByPath[path] = hashes = new(StringComparer.OrdinalIgnoreCase);
             hashes.Add(file.Sha256);
             // A base hash stays listed so an artifact built from the pre-patch file is kept.
             if (file.BaseSha256 != null) hashes.Add(file.BaseSha256);
         }
         // Returns without deleting anything unless some manifest lists a file under Data/.
-        if (!byDirectory.Keys.Any(path => path.StartsWith("Data/", StringComparison.OrdinalIgnoreCase))) return;
+        if (!hashesByPath.Keys.Any(path => path.StartsWith("Data/", StringComparison.OrdinalIgnoreCase))) return;
         // Only the client root and these data folders are scanned, never recursively.
         foreach (var relative in new[] { "", "Data", "Data/enUS", "Data/ruRU" })
         {
@@ -43,7 +43,7 @@ internal static partial class VanillaPlusDownloadCleanup
                 var match = ArtifactName().Match(Path.GetFileName(candidate)); if (!match.Success || IsLink(candidate)) continue;
                 var key = match.Groups["name"].Value; var rel = relative.Length == 0 ? key : relative + "/" + key;
                 // Kept when the hash matches an expected one, or when no manifest names the path.
-                if (!byDirectory.TryGetValue(rel, out var expected) || expected.Contains(match.Groups["hash"].Value)) continue;
+                if (!hashesByPath.TryGetValue(rel, out var expected) || expected.Contains(match.Groups["hash"].Value)) continue;
                 if (match.Groups["partial"].Success && File.Exists(candidate)) DeleteFile(candidate);
                 else if (match.Groups["chunks"].Success && Directory.Exists(candidate)) KrakenVPlusChunkUpdateService.CleanupVerifiedCache(Path.Combine(directory, key), match.Groups["hash"].Value);
             }
